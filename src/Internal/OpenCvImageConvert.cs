@@ -137,9 +137,14 @@ internal static class OpenCvImageConvert
     /// </summary>
     public static CapturedImage CloneMetadata(CapturedImage source, Mat outputMat)
     {
-        // Pixel data, size and format come from outputMat; only the source path, camera, frame
-        // number and metadata entries are taken from the source.
+        // Pixel data, size and format come from outputMat, but an output with the source's channel
+        // count and depth keeps the source's format (so Rgb24 is not relabelled Bgr24); the source
+        // path, camera, frame number and metadata entries are taken from the source.
         var result = ToCapturedImage(outputMat, source.SourcePath);
+        if (result.Channels == source.Channels && result.BitsPerPixel == source.BitsPerPixel)
+        {
+            result.PixelFormat = source.PixelFormat;
+        }
         result.CameraId = source.CameraId;
         result.FrameNumber = source.FrameNumber;
         foreach (var item in source.Metadata)
