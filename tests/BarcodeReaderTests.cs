@@ -30,5 +30,8 @@ public sealed class BarcodeReaderTests
         var part = Assert.Single(await Read("qr.png", new BarcodeReadOptions { Region = region }));
         Assert.InRange(part.CenterX - whole.CenterX, -1, 1);
         Assert.InRange(part.CenterY - whole.CenterY, -1, 1);
+
+        var leftOfImage = new VisionRegion { Bounds = new VisionRect(-200, 0, 100, 132) };
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => Read("qr.png", new BarcodeReadOptions { Region = leftOfImage }));
     }
 }

@@ -21,6 +21,12 @@ public sealed class ImageCodecTests
         Assert.Equal(rgbPath, fromRgb.SourcePath);
         Assert.Equal([255, 0, 0, 0, 0, 200], (await _codec.LoadAsync(bgrPath)).Data);
 
+        // An explicit format wins over the path's extension.
+        var explicitPath = Path.Combine(folder, "explicit.img");
+        await _codec.SaveAsync(Image(VisionImagePixelFormat.Bgr24, 2, 3, 255, 0, 0, 0, 0, 200), explicitPath, VisionImageFileFormat.Bmp);
+        Assert.Equal("BM"u8.ToArray(), File.ReadAllBytes(explicitPath)[..2]);
+        Assert.Equal([255, 0, 0, 0, 0, 200], (await _codec.LoadAsync(explicitPath)).Data);
+
         await Assert.ThrowsAsync<ArgumentException>(() => _codec.LoadAsync(" "));
         await Assert.ThrowsAsync<IOException>(() => _codec.LoadAsync(folder));
         Directory.Delete(folder, true);

@@ -30,6 +30,11 @@ public sealed class ImageGeometryDetectorTests
             Assert.False((await _detector.FindEdgeAsync(image, new FindEdgeOptions { SearchRegion = region, Direction = direction, Polarity = opposite, Threshold = 50 })).Found);
         }
 
+        // A region hanging off the left edge is cut to its overlap, x 0..14, which holds no edge.
+        FindEdgeOptions Left(double x, double width) => new() { SearchRegion = new VisionRegion { Bounds = new VisionRect(x, 2, width, 15) }, Threshold = 50 };
+        Assert.False((await _detector.FindEdgeAsync(columns, Left(-30, 45))).Found);
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _detector.FindEdgeAsync(columns, Left(-50, 20)));
+
         var flat = await _detector.FindEdgeAsync(Gray(40, 20, (_, _) => 90), new FindEdgeOptions { Threshold = 50, Polarity = VisionEdgePolarity.Both });
         Assert.False(flat.Found);
         Assert.StartsWith("No edge", flat.Message);

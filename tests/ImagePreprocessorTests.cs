@@ -66,7 +66,12 @@ public sealed class ImagePreprocessorTests
         Assert.Equal((1, 1), (clamped.Width, clamped.Height));
         Assert.Equal([255, 255, 255], clamped.Data);
 
+        var aboveLeft = _preprocessor.Crop(source, new VisionRegion { Bounds = new VisionRect(-1, -1, 2, 2) });
+        Assert.Equal((1, 1), (aboveLeft.Width, aboveLeft.Height));
+        Assert.Equal([255, 0, 0], aboveLeft.Data);
+
         Assert.Throws<ArgumentOutOfRangeException>(() => _preprocessor.Crop(source, new VisionRegion { Bounds = new VisionRect(5, 5, 2, 2) }));
+        Assert.Throws<ArgumentOutOfRangeException>(() => _preprocessor.Crop(source, new VisionRegion { Bounds = new VisionRect(-5, -5, 2, 2) }));
         Assert.Throws<NotSupportedException>(() => _preprocessor.Crop(source, new VisionRegion { Shape = VisionRegionShape.Circle, Bounds = new VisionRect(0, 0, 1, 1) }));
     }
 }

@@ -53,7 +53,13 @@ internal sealed class OpenCvImageCodec : IImageCodec
         var output = ConvertToOpenCvChannelOrder(mat, image.PixelFormat);
         try
         {
-            if (!Cv2.ImWrite(path, output))
+            // An explicit format picks the encoder; Automatic leaves it to the path's extension.
+            if (format != VisionImageFileFormat.Automatic)
+            {
+                Cv2.ImEncode(ResolveExtension(format), output, out var encoded);
+                File.WriteAllBytes(path, encoded);
+            }
+            else if (!Cv2.ImWrite(path, output))
             {
                 throw new IOException("OpenCV failed to write image: " + path);
             }

@@ -127,6 +127,7 @@ internal static class OpenCvImageConvert
             // Gray16 and Float32 reach here and are rejected, as this method produces only 8-bit
             // grey.
             default:
+                output.Dispose();
                 throw new NotSupportedException($"OpenCV adapter cannot convert {image.PixelFormat} to Gray8.");
         }
         return output;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using OpenCvSharp;
 using BRAVANIA.Vision.Abstractions;
 using BRAVANIA.Vision.Models;
@@ -182,8 +183,8 @@ internal sealed class OpenCvImageGeometryDetector : IImageGeometryDetector
         // hanging off an edge is cut to the overlap.
         var offsetXValue = Math.Clamp((int)Math.Round(region.Bounds.X), 0, source.Width);
         var offsetYValue = Math.Clamp((int)Math.Round(region.Bounds.Y), 0, source.Height);
-        var width = Math.Clamp((int)Math.Round(region.Bounds.Width), 0, source.Width - offsetXValue);
-        var height = Math.Clamp((int)Math.Round(region.Bounds.Height), 0, source.Height - offsetYValue);
+        var width = Math.Clamp((int)Math.Round(region.Bounds.X) + (int)Math.Round(region.Bounds.Width) - offsetXValue, 0, source.Width - offsetXValue);
+        var height = Math.Clamp((int)Math.Round(region.Bounds.Y) + (int)Math.Round(region.Bounds.Height) - offsetYValue, 0, source.Height - offsetYValue);
         if (width <= 0 || height <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(region), "Search region does not intersect the source image.");
@@ -368,7 +369,7 @@ internal sealed class OpenCvImageGeometryDetector : IImageGeometryDetector
             float floatValue => floatValue,
             int intValue => intValue,
             long longValue => longValue,
-            string text when double.TryParse(text, out var parsed) => parsed,
+            string text when double.TryParse(text, CultureInfo.InvariantCulture, out var parsed) => parsed,
             _ => defaultValue,
         };
     }

@@ -92,8 +92,8 @@ internal sealed class OpenCvImagePreprocessor : IImagePreprocessor
         // 计算并限制感兴趣区域 (ROI) 在图像坐标系内的坐标与边界。
         var x = Math.Clamp((int)Math.Round(region.Bounds.X), 0, image.Width);
         var y = Math.Clamp((int)Math.Round(region.Bounds.Y), 0, image.Height);
-        var width = Math.Clamp((int)Math.Round(region.Bounds.Width), 0, image.Width - x);
-        var height = Math.Clamp((int)Math.Round(region.Bounds.Height), 0, image.Height - y);
+        var width = Math.Clamp((int)Math.Round(region.Bounds.X) + (int)Math.Round(region.Bounds.Width) - x, 0, image.Width - x);
+        var height = Math.Clamp((int)Math.Round(region.Bounds.Y) + (int)Math.Round(region.Bounds.Height) - y, 0, image.Height - y);
         if (width <= 0 || height <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(region), "ROI does not intersect the source image.");

@@ -124,9 +124,9 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         var width = Math.Clamp(halfWidth * 2 + 1, 1, working.Width - x);
         var height = Math.Clamp(halfHeight * 2 + 1, 1, working.Height - y);
         using var zone = new Mat(working, new Rect(x, y, width, height));
-        // Fills the zone with the worst possible value for the mode (1 for difference, 0 for
+        // Fills the zone with the worst possible value for the mode (1 for difference, -1 for
         // correlation) so the next MinMaxLoc cannot pick the same peak again.
-        zone.SetTo(lowerIsBetter ? 1d : 0d);
+        zone.SetTo(lowerIsBetter ? 1d : -1d);
     }
 
     private static TemplateMatchModes ResolveMethod(IReadOnlyDictionary<string, object?> parameters)
