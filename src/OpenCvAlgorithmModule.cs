@@ -1,4 +1,3 @@
-using OpenCvSharp;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Vision.Algorithm.OpenCv.Internal;
 using BRAVANIA.Plugin.SDK;

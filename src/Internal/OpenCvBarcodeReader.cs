@@ -1,7 +1,6 @@
 using OpenCvSharp;
 using BRAVANIA.Vision.Abstractions;
 using BRAVANIA.Vision.Models;
-using System.Runtime.InteropServices;
 
 namespace Plugin.Vision.Algorithm.OpenCv.Internal;
 
