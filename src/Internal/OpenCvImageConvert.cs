@@ -20,9 +20,8 @@ internal static class OpenCvImageConvert
             throw new ArgumentException("OpenCV image is empty.", nameof(mat));
         }
 
-        // Both branches clone, so the copy is always made; a fresh clone owns a continuous buffer,
-        // which the single Marshal.Copy below relies on.
-        using var continuous = mat.IsContinuous() ? mat.Clone() : mat.Clone();
+        // A fresh clone owns a continuous buffer, which the single Marshal.Copy below relies on.
+        using var continuous = mat.Clone();
         var channels = continuous.Channels();
         // Three-channel and four-channel 8-bit data is reported as BGR/BGRA because that is
         // OpenCV's native channel order.
@@ -33,7 +32,7 @@ internal static class OpenCvImageConvert
         var data = new byte[byteCount];
         Marshal.Copy(continuous.Data, data, 0, byteCount);
 
-        var image = new CapturedImage
+        return new CapturedImage
         {
             Data = data,
             Width = continuous.Width,
@@ -41,16 +40,15 @@ internal static class OpenCvImageConvert
             Channels = channels,
             BitsPerPixel = continuous.Depth() switch
             {
-                0 or 1 => 8,
-                2 or 3 => 16,
-                5 => 32,
+                MatType.CV_8U or MatType.CV_8S => 8,
+                MatType.CV_16U or MatType.CV_16S => 16,
+                MatType.CV_32F => 32,
                 _ => 8,
             },
             PixelFormat = pixelFormat,
             SourcePath = sourcePath,
             Timestamp = DateTime.Now,
         };
-        return image;
     }
 
     /// <summary>
